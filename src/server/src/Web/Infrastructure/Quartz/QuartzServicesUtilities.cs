@@ -1,0 +1,71 @@
+using Quartz;
+using Quartz.Impl;
+using Quartz.Spi;
+using System.Collections.Specialized;
+
+namespace API.Infrastructure.Quartz
+{
+    public static class QuartzServicesUtilities
+    {
+        public static void UseQuartz(this IApplicationBuilder app)
+        {
+            // This method triggers the creation of the scheduler
+            app.ApplicationServices.GetService<IScheduler>();
+        }
+
+        /// <summary>
+        /// Use for async job
+        /// </summary>
+        public static void UseQuartz(this IServiceCollection services,
+            params Type[] jobs)
+        {
+            services.AddSingleton<IJobFactory, Jobs.AtlanticJobFactory>();
+
+            foreach (var jobType in jobs.Select(jobType =>
+                new ServiceDescriptor(jobType, jobType, ServiceLifetime.Singleton)))
+            {
+                services.Add(jobType);
+            }
+
+            NameValueCollection config = new()
+            {
+                { "quartz.serializer.type", "json" },
+                { "quartz.jobStore.useProperties", "true" },
+                { "quartz.jobStore.type", "Quartz.Impl.AdoJobStore.JobStoreTX, Quartz" }, // Тип сховища для задач Quartz
+                { "quartz.jobStore.driverDelegateType", "Quartz.Impl.AdoJobStore.PostgreSQLDelegate, Quartz" }, // Тип делегата драйвера Quartz для PostgreSQL
+                { "quartz.jobStore.dataSource", "myDs" }, // Ім'я джерела даних для Quartz
+                { "quartz.dataSource.myDs.provider", "Npgsql" }, // Провайдер для джерела даних Quartz (Npgsql для PostgreSQL)
+                { "quartz.jobStore.tablePrefix", "QRTZ_" }, // Префікс таблиць для Quartz
+                { "quartz.dataSource.myDs.connectionString", "Host=203.0.113.10;Port=5432;Username=<db-user>;Password=<db-password>;Database=app_test2_db" } // Рядок підключення до бази даних
+            };
+
+            services.AddSingleton(provider =>
+            {
+                var schedulerFactory = new StdSchedulerFactory(config);
+                var scheduler = schedulerFactory.GetScheduler().GetAwaiter().GetResult();
+                scheduler.JobFactory = provider.GetService<IJobFactory>();
+                scheduler.Start();
+                return scheduler;
+            });
+        }
+
+        public static void StartJob<TJob>(IScheduler scheduler, TimeSpan runInterval) where TJob : IJob
+        {
+            var jobName = typeof(TJob).FullName;
+
+            var job = JobBuilder.Create<TJob>()
+                .WithIdentity(jobName)
+                .Build();
+
+            var trigger = TriggerBuilder.Create()
+                .WithIdentity(jobName + ".trigger")
+                .StartNow()
+                .WithSimpleSchedule(scheduleBuilder => scheduleBuilder
+                    .WithInterval(runInterval)
+                    .RepeatForever())
+                .Build();
+
+            scheduler.ScheduleJob(job, trigger);
+        }
+    }
+}
