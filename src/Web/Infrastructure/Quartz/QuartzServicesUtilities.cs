@@ -36,11 +36,11 @@ namespace API.Infrastructure.Quartz
                 { "quartz.jobStore.dataSource", "myDs" }, // Ім'я джерела даних для Quartz
                 { "quartz.dataSource.myDs.provider", "Npgsql" }, // Провайдер для джерела даних Quartz (Npgsql для PostgreSQL)
                 { "quartz.jobStore.tablePrefix", "QRTZ_" }, // Префікс таблиць для Quartz
-                { "quartz.dataSource.myDs.connectionString", "Host=203.0.113.10;Port=5432;Username=<db-user>;Password=<db-password>;Database=app_test2_db" } // Рядок підключення до бази даних
             };
 
             services.AddSingleton(provider =>
             {
+                config["quartz.dataSource.myDs.connectionString"] = provider.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"); // Рядок підключення до бази даних
                 var schedulerFactory = new StdSchedulerFactory(config);
                 var scheduler = schedulerFactory.GetScheduler().GetAwaiter().GetResult();
                 scheduler.JobFactory = provider.GetService<IJobFactory>();
