@@ -1,0 +1,60 @@
+using BLL.Data;
+using BLL.DTO.Expenses;
+using BLL.Interfaces;
+using Microsoft.EntityFrameworkCore;
+
+namespace BLL.Services
+{
+    public class ExpensesService : IExpensesService
+    {
+        private readonly AppDbContext _context;
+
+        public ExpensesService(AppDbContext context)
+        {
+            _context = context;
+        }
+
+        public async Task MonthlyCharge()
+        {
+            var flats = await _context.Flats.Where(f => !string.IsNullOrEmpty(f.TenantName)).ToListAsync();
+            foreach (var flat in flats)
+            {
+                await AddMonthlyCharge(flat);
+            }
+            await _context.SaveChangesAsync();
+        }
+
+        public async Task GenerateNewTenantInvoices(int flatId)
+        {
+            var flat = await _context.Flats.FindAsync(flatId);
+            if (flat == null || string.IsNullOrEmpty(flat.TenantName))
+            {
+                return;
+            }
+
+            _context.Expenses.Add(new Expense { FlatId = flat.Id, Title = "Kaucja", Amount = flat.Deposit, Date = DateTime.UtcNow });
+            await AddMonthlyCharge(flat);
+            await _context.SaveChangesAsync();
+        }
+
+        public async Task<List<MonthlyReminderDTO>> GetDataMonthlyReminders()
+        {
+            return await _context.Flats
+                .Where(f => !string.IsNullOrEmpty(f.TenantName))
+                .Select(f => new MonthlyReminderDTO { TenantEmail = f.TenantEmail, Address = f.Address, MonthlySum = f.MonthlySum })
+                .ToListAsync();
+        }
+
+        private async Task AddMonthlyCharge(Flat flat)
+        {
+            var now = DateTime.UtcNow;
+            var title = $"Czynsz {now:MM.yyyy}";
+            if (await _context.Expenses.AnyAsync(e => e.FlatId == flat.Id && e.Title == title))
+            {
+                return;
+            }
+
+            _context.Expenses.Add(new Expense { FlatId = flat.Id, Title = title, Amount = flat.MonthlySum, Date = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc) });
+        }
+    }
+}
