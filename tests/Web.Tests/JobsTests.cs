@@ -19,12 +19,12 @@ namespace Web.Tests
         private readonly RecordingEmailService _emails = new RecordingEmailService();
         private WebApplicationFactory<Program> _factory;
 
+        private static readonly string ThisMonth = $"Czynsz {DateTime.UtcNow:MM.yyyy}";
+
         public JobsTests()
         {
             _db.Database.ExecuteSqlRaw("TRUNCATE \"Expenses\", \"Flats\", qrtz_fired_triggers, qrtz_simple_triggers, qrtz_triggers, qrtz_job_details, qrtz_locks, qrtz_scheduler_state RESTART IDENTITY CASCADE");
         }
-
-        private static readonly string ThisMonth = $"Czynsz {DateTime.UtcNow:MM.yyyy}";
 
         private Flat AddFlat(string tenant, string email, decimal monthlySum)
         {
