@@ -16,7 +16,7 @@ namespace BLL.Services
 
         public async Task MonthlyCharge()
         {
-            var flats = await _context.Flats.Where(f => !string.IsNullOrEmpty(f.TenantName)).ToListAsync();
+            var flats = await RentedFlats.ToListAsync();
             foreach (var flat in flats)
             {
                 await AddMonthlyCharge(flat);
@@ -26,8 +26,8 @@ namespace BLL.Services
 
         public async Task GenerateNewTenantInvoices(int flatId)
         {
-            var flat = await _context.Flats.FindAsync(flatId);
-            if (flat == null || string.IsNullOrEmpty(flat.TenantName))
+            var flat = await RentedFlats.FirstOrDefaultAsync(f => f.Id == flatId);
+            if (flat == null)
             {
                 return;
             }
@@ -39,11 +39,12 @@ namespace BLL.Services
 
         public async Task<List<MonthlyReminderDTO>> GetDataMonthlyReminders()
         {
-            return await _context.Flats
-                .Where(f => !string.IsNullOrEmpty(f.TenantName))
+            return await RentedFlats
                 .Select(f => new MonthlyReminderDTO { TenantEmail = f.TenantEmail, Address = f.Address, MonthlySum = f.MonthlySum })
                 .ToListAsync();
         }
+
+        private IQueryable<Flat> RentedFlats => _context.Flats.Where(f => !string.IsNullOrEmpty(f.TenantName));
 
         private async Task AddMonthlyCharge(Flat flat)
         {
