@@ -49,7 +49,7 @@ namespace Web.Tests
                 new object[] { "Nowak_7", "04/2026", "PK 2", new DateTime(2026, 4, 7), 900, "Czynsz kwiecień" },
                 new object[] { "Nowak_7", "04/2026", "PK 3", new DateTime(2026, 4, 7), 3000, "Kaucja za lokal" },
                 new object[] { "Lis_3", "04/2026", "PK 4", new DateTime(2026, 4, 8), 100, "" },
-                new object[] { "Lis_3", "04/2026", "PK 5", new DateTime(2026, 4, 8), "brak", "Czynsz" },
+                new object[] { "Lis_3", "04/2026", "PK 5", new DateTime(2026, 4, 8), "brak", "Kaucja" },
             };
             for (int row = 0; row < rows.Length; row++)
             {
@@ -63,17 +63,17 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void ParseExcelFileWithHash_SplitsBuforFromOtherRows_AndSkipsDepositsBlanksAndBadSums()
+        public void ParseExcelFileWithHash_SplitsBuforFromDeposits_AndSkipsOtherRowsBlanksAndBadSums()
         {
-            var (bufor, other) = ExportDocsUtil.ParseExcelFileWithHash(
+            var (bufor, deposits) = ExportDocsUtil.ParseExcelFileWithHash(
                 AccountingExport("nazwa", "Okres", "Nr ewid.", "Data dok.", "kwota MA", "opis zapisu"));
 
             var buforRow = Assert.Single(bufor);
             Assert.Equal(("12", "Wpłata bufor marzec", 1500.5m, "03/2026", "PK 1"), (buforRow.Item1, buforRow.Item2, buforRow.Item3, buforRow.Item4, buforRow.Item5));
             Assert.Equal(new DateTime(2026, 3, 5, 0, 0, 0, DateTimeKind.Utc), buforRow.Item6);
-            var otherRow = Assert.Single(other);
-            Assert.Equal(("7", "Czynsz kwiecień", 900m, "04/2026", "PK 2"), (otherRow.Item1, otherRow.Item2, otherRow.Item3, otherRow.Item4, otherRow.Item5));
-            Assert.Equal(new DateTime(2026, 4, 7), otherRow.Item6);
+            var depositRow = Assert.Single(deposits);
+            Assert.Equal(("7", "Kaucja za lokal", 3000m, "04/2026", "PK 3"), (depositRow.Item1, depositRow.Item2, depositRow.Item3, depositRow.Item4, depositRow.Item5));
+            Assert.Equal(new DateTime(2026, 4, 7), depositRow.Item6);
         }
 
         [Fact]
@@ -107,6 +107,7 @@ namespace Web.Tests
             Sheet("Właściciele", "W", 7, 9, 1);
             Sheet("Administracja", "A", 10, 1);
             Sheet("GAS-Electricity", "G", 8, 2);
+            workbook.Worksheet("Najemcy").Row(3).InsertRowsAbove(1);
 
             var flats = ExportDocsUtil.ParseExelFileWithaAllFlats(RenameSheet(Save(workbook), "GAS-Electricity", "GAS/Electricity"));
 

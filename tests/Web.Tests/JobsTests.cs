@@ -74,7 +74,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public async Task PostInvoices_AddsDepositAndTheMonthNotTwice_AndNothingForUnknownOrVacantFlat()
+        public async Task PostInvoices_AddsDepositAndTheMonthOnce_AndNothingForUnknownOrVacantFlat()
         {
             var flat = AddFlat("Jan Kowalski", "jan@example.com", 2500);
             var vacant = AddFlat("", null, 1200);
@@ -83,6 +83,7 @@ namespace Web.Tests
 
             var response = await client.PostAsync($"/api/flats/{flat.Id}/invoices", null);
             var expenses = await WaitForExpenses(2);
+            await InScope(service => service.GenerateNewTenantInvoices(flat.Id));
             await InScope(service => service.GenerateNewTenantInvoices(999));
             await InScope(service => service.GenerateNewTenantInvoices(vacant.Id));
 

@@ -32,7 +32,12 @@ namespace BLL.Services
                 return;
             }
 
-            _context.Expenses.Add(new Expense { FlatId = flat.Id, Title = "Kaucja", Amount = flat.Deposit, Date = DateTime.UtcNow });
+            var now = DateTime.UtcNow;
+            var firstOfMonth = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+            if (!await _context.Expenses.AnyAsync(e => e.FlatId == flat.Id && e.Title == "Kaucja" && e.Date >= firstOfMonth))
+            {
+                _context.Expenses.Add(new Expense { FlatId = flat.Id, Title = "Kaucja", Amount = flat.Deposit, Date = now });
+            }
             await AddMonthlyCharge(flat);
             await _context.SaveChangesAsync();
         }

@@ -54,7 +54,7 @@ namespace Web.Utils
                             parsedData.Add((apartmentNumber, currentOpisZapisu, apartmentSum, apartmentPaymentNumber, apartmentDocNum, apartmentPaymentTime));
                         }
                     }
-                    else if (!ContainsKaucj(currentOpisZapisu))
+                    else if (ContainsKaucj(currentOpisZapisu))
                     {
                         var apartmentDataFull = worksheet.Cells[row, apartmentColumnIndex].Text;
                         var apartmentNumber = ExtractRealApartmentNumber(apartmentDataFull);
@@ -169,9 +169,13 @@ namespace Web.Utils
                         var rowCount = worksheet.Dimension.Rows;
                         for (int row = 2; row <= rowCount; row++) // Предполагается, что первая строка - заголовки
                         {
+                            if (!int.TryParse(worksheet.Cells[row, 1].Text, out var internalId))
+                            {
+                                continue;
+                            }
                             var flatObj = new SyncFlatDTO()
                             {
-                                InternalId = Int32.Parse(worksheet.Cells[row, 1].Text), // Идентификатор
+                                InternalId = internalId, // Идентификатор
                                 Title = worksheet.Cells[row, 2].Text, // Name
                                 TenantName = worksheet.Cells[row, 3].Text, // First Name + Name
                                 TenantPhone = worksheet.Cells[row, 15].Text, // Phone
