@@ -81,13 +81,13 @@ namespace Web.Tests
             var client = StartHost();
             await WaitForExpenses(1);
 
-            var response = await client.PostAsync($"/api/flats/{flat.Id}/invoices", null);
+            var responses = await Task.WhenAll(client.PostAsync($"/api/flats/{flat.Id}/invoices", null), client.PostAsync($"/api/flats/{flat.Id}/invoices", null));
             var expenses = await WaitForExpenses(2);
             await InScope(service => service.GenerateNewTenantInvoices(flat.Id));
             await InScope(service => service.GenerateNewTenantInvoices(999));
             await InScope(service => service.GenerateNewTenantInvoices(vacant.Id));
 
-            Assert.Equal(System.Net.HttpStatusCode.Accepted, response.StatusCode);
+            Assert.All(responses, response => Assert.Equal(System.Net.HttpStatusCode.Accepted, response.StatusCode));
             Assert.Equal(new[] { (flat.Id, ThisMonth, 2500m), (flat.Id, "Kaucja", 5000m) }, expenses.Select(e => (e.FlatId, e.Title, e.Amount)));
             Assert.Equal(2, await _db.Expenses.CountAsync());
         }

@@ -32,6 +32,9 @@ namespace BLL.Services
                 return;
             }
 
+            // One invoice at a time for a flat, so that a second post sees the first one's deposit
+            await using var transaction = await _context.Database.BeginTransactionAsync();
+            await _context.Database.ExecuteSqlAsync($"SELECT pg_advisory_xact_lock({flat.Id})");
             var now = DateTime.UtcNow;
             var firstOfMonth = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
             if (!await _context.Expenses.AnyAsync(e => e.FlatId == flat.Id && e.Title == "Kaucja" && e.Date >= firstOfMonth))
@@ -40,6 +43,7 @@ namespace BLL.Services
             }
             await AddMonthlyCharge(flat);
             await _context.SaveChangesAsync();
+            await transaction.CommitAsync();
         }
 
         public async Task<List<MonthlyReminderDTO>> GetDataMonthlyReminders()
