@@ -85,7 +85,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void ParseExelFileWithaAllFlats_JoinsEverySheetById()
+        public void ParseExcelFileWithAllFlats_JoinsEverySheetById()
         {
             using var workbook = new XLWorkbook();
             // every cell holds its sheet's letter, the flat id and its column, so each field shows where it was read
@@ -109,7 +109,7 @@ namespace Web.Tests
             Sheet("GAS-Electricity", "G", 8, 2);
             workbook.Worksheet("Najemcy").Row(3).InsertRowsAbove(1);
 
-            var flats = ExportDocsUtil.ParseExelFileWithaAllFlats(RenameSheet(Save(workbook), "GAS-Electricity", "GAS/Electricity"));
+            var flats = ExportDocsUtil.ParseExcelFileWithAllFlats(RenameSheet(Save(workbook), "GAS-Electricity", "GAS/Electricity"));
 
             Assert.Equal(new[] { 1, 2 }, flats.Select(f => f.InternalId));
             var first = flats[0];

@@ -153,7 +153,7 @@ namespace Web.Utils
             }
         }
 
-        public static List<SyncFlatDTO> ParseExelFileWithaAllFlats(Stream fileStream)
+        public static List<SyncFlatDTO> ParseExcelFileWithAllFlats(Stream fileStream)
         {
             using (var package = new ExcelPackage(fileStream))
             {
