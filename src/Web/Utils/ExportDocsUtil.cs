@@ -20,13 +20,13 @@ namespace Web.Utils
                 // Знайти індекси стовпців
                 var apartmentColumnIndex = FindColumnIndex(worksheet, "nazwa");
                 var apartmentPaymentNumberIndex = FindColumnIndex(worksheet, "Okres");
-                var apartmentDocNumber = FindColumnIndex(worksheet, "Nr ewid.");
+                var apartmentDocNumberIndex = FindColumnIndex(worksheet, "Nr ewid.");
 
                 var apartmentPaymentTimeIndex = FindColumnIndex(worksheet, "Data dok.");
                 var apartmentsumIndex = FindColumnIndex(worksheet, "kwota MA");
                 var opisZapisuIndex = FindColumnIndex(worksheet, "opis zapisu");
 
-                if (apartmentColumnIndex == -1 || apartmentsumIndex == -1 || opisZapisuIndex == -1 || apartmentPaymentNumberIndex == -1 || apartmentDocNumber == -1)
+                if (apartmentColumnIndex == -1 || apartmentsumIndex == -1 || opisZapisuIndex == -1 || apartmentPaymentNumberIndex == -1 || apartmentDocNumberIndex == -1)
                 {
                     throw new Exception("Required columns not found.");
                 }
@@ -44,7 +44,7 @@ namespace Web.Utils
                         var apartmentDataFull = worksheet.Cells[row, apartmentColumnIndex].Text;
                         var apartmentNumber = ExtractRealApartmentNumber(apartmentDataFull);
                         var apartmentPaymentNumber = worksheet.Cells[row, apartmentPaymentNumberIndex].Text;
-                        var apartmentDocNum = worksheet.Cells[row, apartmentDocNumber].Text;
+                        var apartmentDocNum = worksheet.Cells[row, apartmentDocNumberIndex].Text;
                         var apartmentPaymentTimeStr = worksheet.Cells[row, apartmentPaymentTimeIndex].Text;
                         var apartmentPaymentTime = ExtractPaymentTime(apartmentPaymentTimeStr);
                         var apartmentSumStr = worksheet.Cells[row, apartmentsumIndex].Text;
@@ -59,7 +59,7 @@ namespace Web.Utils
                         var apartmentDataFull = worksheet.Cells[row, apartmentColumnIndex].Text;
                         var apartmentNumber = ExtractRealApartmentNumber(apartmentDataFull);
                         var apartmentPaymentNumber = worksheet.Cells[row, apartmentPaymentNumberIndex].Text;
-                        var apartmentDocNum = worksheet.Cells[row, apartmentDocNumber].Text;
+                        var apartmentDocNum = worksheet.Cells[row, apartmentDocNumberIndex].Text;
                         var apartmentPaymentTimeStr = worksheet.Cells[row, apartmentPaymentTimeIndex].Text;
                         var apartmentPaymentTime = ExtractPaymentTime(apartmentPaymentTimeStr);
                         var apartmentSumStr = worksheet.Cells[row, apartmentsumIndex].Text;

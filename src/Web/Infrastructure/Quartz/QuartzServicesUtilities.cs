@@ -21,10 +21,10 @@ namespace API.Infrastructure.Quartz
         {
             services.AddSingleton<IJobFactory, Jobs.AtlanticJobFactory>();
 
-            foreach (var jobType in jobs.Select(jobType =>
+            foreach (var serviceDescriptor in jobs.Select(jobType =>
                 new ServiceDescriptor(jobType, jobType, ServiceLifetime.Singleton)))
             {
-                services.Add(jobType);
+                services.Add(serviceDescriptor);
             }
 
             NameValueCollection config = new()
