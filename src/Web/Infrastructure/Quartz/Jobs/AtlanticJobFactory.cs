@@ -15,8 +15,7 @@ namespace API.Infrastructure.Quartz.Jobs
 
         public IJob NewJob(TriggerFiredBundle bundle, IScheduler scheduler)
         {
-            var job = _serviceProvider.GetService(bundle.JobDetail.JobType) as IJob;
-            return job;
+            return _serviceProvider.GetService(bundle.JobDetail.JobType) as IJob;
         }
 
         public void ReturnJob(IJob job)
